@@ -1,0 +1,47 @@
+namespace App.Licensing {
+    public enum Status {
+        Member0,
+        Member1,
+        Member2
+    }
+    public interface ILogger {
+        void Log(string p0);
+        void LogWarning(string p0);
+        void LogError(string p0);
+        /// <summary>
+        /// A one-argument call binds to Log(string) above, because C# prefers the overload that
+        /// needs no default, so this overload runs only when an exception is passed.
+        /// </summary>
+        void Log(string p0, System.Exception p1 = null);
+    }
+    public enum ItemKind {
+        Member0,
+        Member1,
+        Member2,
+        Member3,
+        Member4,
+        Member5,
+        Member6,
+        Member7,
+        Member8,
+        Member9
+    }
+    public enum Toggle {
+        Member0,
+        Member1
+    }
+    internal enum Stage {
+        Member0,
+        Member1,
+        Member2,
+        Member3,
+        Member4,
+        Member5
+    }
+    public enum Direction {
+        Member0,
+        Member1,
+        Member2,
+        Member3
+    }
+}
