@@ -74,7 +74,7 @@ namespace LORVATOR.Commands
                 if (_cachedLicenseResult != null &&
                     _cachedLicenseResult.HasAccess &&
                     sinceLastCheck < LicenseCacheTtl &&
-                    !_licenseManager.IsSessionActive())
+                    !_licenseManager.IsSessionActive)
                 {
                     result = _cachedLicenseResult;
                     statusMessage = _cachedLicenseStatusMessage ?? Localization.Messages.HG();

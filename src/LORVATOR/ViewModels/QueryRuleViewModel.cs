@@ -18,16 +18,16 @@ namespace LORVATOR.ViewModels
         /// </summary>
         public static readonly string[] OperatorLabels =
         {
-            "Equals",
-            "Does not equal",
             "Contains",
             "Does not contain",
-            "Begins with",
-            "Does not begin with",
-            "Ends with",
-            "Does not end with",
-            "Is set",
-            "Is not set"
+            "Equals",
+            "Does not equal",
+            "Greater than",
+            "Less than",
+            "Has a value",
+            "Has no value",
+            "Is Yes",
+            "Is No"
         };
 
         /// <summary>
@@ -145,8 +145,7 @@ namespace LORVATOR.ViewModels
         }
 
         /// <summary>
-        /// The last four operators (the two "end with" entries and the two "is set" entries by
-        /// label order) are treated as needing no value.
+        /// The last four operators (has a value, has no value, is Yes, is No) need no value.
         /// </summary>
         public bool NeedsValue => op != ItemKind.Member6 && op != ItemKind.Member7
                                   && op != ItemKind.Member8 && op != ItemKind.Member9;
@@ -167,9 +166,9 @@ namespace LORVATOR.ViewModels
         public FilterRule CreateRule()
         {
             var rule = new FilterRule();
-            rule.ParameterName(field);
-            rule.Operator(op);
-            rule.Value(value);
+            rule.ParameterName = field;
+            rule.Operator = op;
+            rule.Value = value;
             return rule;
         }
 

@@ -1,0 +1,123 @@
+namespace Localization
+{
+    /// <summary>
+    /// The add-in's strings. The short-named members stand for the project's own hidden strings
+    /// and return their own names; the named members are plain resources.
+    /// </summary>
+    public static class Messages
+    {
+        public const string ManufacturerPrivateKey = "placeholder-manufacturer-key";
+        public const string PromptCancelled = "Licence check cancelled.";
+        public const string StartupCancelled = "Licence dialog cancelled.";
+        public const string StartupExpiresPrefix = "Licence valid until ";
+        public const string StartupExpiresSuffix = ".";
+        public const string StartupFinalValidationFailed = "Licence validation failed: ";
+        public const string StartupGraceMessagePrefix = "Offline: licence server unreachable, running on the stored licence, which expires ";
+        public const string StartupInitialPrompt = "Enter your licence key.";
+        public const string StartupLeaseServerUnavailable = "Lease server unreachable; using offline grace.";
+        public const string StartupLeaseValidationFailed = "Licence validation after lease failed: ";
+        public const string StartupLicenseValidated = "Licence validated.";
+        public const string StartupLicenseValidationFailed = "Licence validation failed.";
+        public const string StartupNoSeatsAvailable = "No floating seats available.";
+        public const string StartupOfflineGraceExpired = "The licence server cannot be reached and the offline grace period has ended.";
+        public const string StartupOfflineMessage = "Offline: running on the stored licence.";
+        public const string StartupSeatLimitExceeded = "All licence seats are in use.";
+        public const string StartupServerUnavailable = "Licence server unreachable; using offline grace.";
+        public const string StartupStaffLicense = "Licence active (no expiry).";
+        public const string StartupUnableToObtain = "Unable to obtain a licence.";
+        public const string StartupValidationAttempt = "Validating the stored licence.";
+        public const string StartupValidationFailed = "Stored licence validation failed: ";
+        public const string StartupValidationIssue = "Licence dialog closed without a valid licence.";
+        public const string StartupValidationRefreshFailed = "Seat leased but the licence could not be confirmed.";
+        public const string StartupValidationSuccess = "Licence validated after leasing a seat.";
+        public const string StartupVerificationUnavailable = "Seat leased; licence verification is unavailable right now.";
+
+        public static string aS() => nameof(aS);
+        public static string at() => nameof(at);
+        public static string BC() => nameof(BC);
+        public static string Bg() => nameof(Bg);
+        public static string BJ() => nameof(BJ);
+        public static string Bp() => nameof(Bp);
+        public static string BZ() => nameof(BZ);
+        public static string cK() => nameof(cK);
+        public static string CQ() => nameof(CQ);
+        public static string DM() => nameof(DM);
+        public static string Dm() => nameof(Dm);
+        public static string DN() => nameof(DN);
+        public static string Dn() => nameof(Dn);
+        public static string DO() => nameof(DO);
+        public static string Do() => nameof(Do);
+        public static string DP() => nameof(DP);
+        public static string Dp() => nameof(Dp);
+        public static string DQ() => nameof(DQ);
+        public static string Dq() => nameof(Dq);
+        public static string DR() => nameof(DR);
+        public static string Dr() => nameof(Dr);
+        public static string DS() => nameof(DS);
+        public static string Ds() => nameof(Ds);
+        public static string DT() => nameof(DT);
+        public static string Dt() => nameof(Dt);
+        public static string DU() => nameof(DU);
+        public static string Du() => nameof(Du);
+        public static string DV() => nameof(DV);
+        public static string Dv() => nameof(Dv);
+        public static string DW() => nameof(DW);
+        public static string En() => nameof(En);
+        public static string EP() => nameof(EP);
+        public static string Ep() => nameof(Ep);
+        public static string EQ() => nameof(EQ);
+        public static string Eq() => nameof(Eq);
+        public static string Hc() => nameof(Hc);
+        public static string HD() => nameof(HD);
+        public static string Hd() => nameof(Hd);
+        public static string HE() => nameof(HE);
+        public static string He() => nameof(He);
+        public static string HF() => nameof(HF);
+        public static string Hf() => nameof(Hf);
+        public static string HG() => nameof(HG);
+        public static string Hg() => nameof(Hg);
+        public static string HH() => nameof(HH);
+        public static string Hh() => nameof(Hh);
+        public static string HI() => nameof(HI);
+        public static string Hi() => nameof(Hi);
+        public static string HJ() => nameof(HJ);
+        public static string Hj() => nameof(Hj);
+        public static string HK() => nameof(HK);
+        public static string Hk() => nameof(Hk);
+        public static string HL() => nameof(HL);
+        public static string Hl() => nameof(Hl);
+        public static string HM() => nameof(HM);
+        public static string Hm() => nameof(Hm);
+        public static string HN() => nameof(HN);
+        public static string Hn() => nameof(Hn);
+        public static string HO() => nameof(HO);
+        public static string Ho() => nameof(Ho);
+        public static string HP() => nameof(HP);
+        public static string Hp() => nameof(Hp);
+        public static string HQ() => nameof(HQ);
+        public static string jA() => nameof(jA);
+        public static string ja() => nameof(ja);
+        public static string Jp() => nameof(Jp);
+        public static string JQ() => nameof(JQ);
+        public static string Jq() => nameof(Jq);
+        public static string JR() => nameof(JR);
+        public static string Jr() => nameof(Jr);
+        public static string JS() => nameof(JS);
+        public static string Js() => nameof(Js);
+        public static string JT() => nameof(JT);
+        public static string Jt() => nameof(Jt);
+        public static string JU() => nameof(JU);
+        public static string Ju() => nameof(Ju);
+        public static string JV() => nameof(JV);
+        public static string Jv() => nameof(Jv);
+        public static string JW() => nameof(JW);
+        public static string Jw() => nameof(Jw);
+        public static string JX() => nameof(JX);
+        public static string Jx() => nameof(Jx);
+        public static string JY() => nameof(JY);
+        public static string Jy() => nameof(Jy);
+        public static string JZ() => nameof(JZ);
+        public static string Jz() => nameof(Jz);
+        public static string Q() => nameof(Q);
+    }
+}

@@ -1,0 +1,49 @@
+// Stand-in for Revit's API, written from this project's calls; not Autodesk code.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>An element's id; equal when the values are equal.</summary>
+    public class ElementId : IEquatable<ElementId>
+    {
+        public static readonly ElementId InvalidElementId = new ElementId(-1L);
+
+        public ElementId(long id) { Value = id; }
+
+        public long Value { get; }
+
+        public bool Equals(ElementId other) => other is not null && other.Value == Value;
+
+        public override bool Equals(object obj) => Equals(obj as ElementId);
+
+        public override int GetHashCode() => Value.GetHashCode();
+
+        public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+        public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
+
+        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+    }
+
+    /// <summary>A workset's id.</summary>
+    public class WorksetId : IEquatable<WorksetId>
+    {
+        public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
+
+        public WorksetId(int id) { IntegerValue = id; }
+
+        public int IntegerValue { get; }
+
+        public bool Equals(WorksetId other) => other is not null && other.IntegerValue == IntegerValue;
+
+        public override bool Equals(object obj) => Equals(obj as WorksetId);
+
+        public override int GetHashCode() => IntegerValue;
+
+        public override string ToString() => IntegerValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+        public static bool operator ==(WorksetId a, WorksetId b) => a is null ? b is null : a.Equals(b);
+
+        public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
+    }
+}
