@@ -120,11 +120,14 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    /// <summary>Raise runs the handler at once, on the calling thread (Revit runs it when idle).</summary>
+    /// <summary>
+    /// Raise runs the handler at once, on the calling thread (Revit runs it when idle); once disposed, it does nothing.
+    /// </summary>
     public class ExternalEvent
     {
         private readonly IExternalEventHandler _handler;
         private readonly UIApplication _application;
+        private bool _disposed;
 
         private ExternalEvent(IExternalEventHandler handler, UIApplication application)
         {
@@ -134,7 +137,12 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler, UIApplication.LastCreated);
 
-        public void Raise() => _handler.Execute(_application);
+        public void Raise()
+        {
+            if (!_disposed) _handler.Execute(_application);
+        }
+
+        public void Dispose() => _disposed = true;
     }
 
     public enum TaskDialogIcon

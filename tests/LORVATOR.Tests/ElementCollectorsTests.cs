@@ -21,14 +21,14 @@ namespace LORVATOR.Tests
             return string.Join("|", ElementCollectors.GetDisplayedElements(_m.Doc, mode, choice, _m.UiDoc, warningMap).Select(e => e.Name));
         }
 
-        // The whole model drops the duplicate hosted item, the excluded category and types; plan 1 shows
-        // level 1 and its own note; selection and warnings bypass the category choice.
+        // The whole model keeps both items hosted on Wall 1 and drops the excluded category and types;
+        // plan 1 shows level 1 and its own note; selection and warnings bypass the category choice.
         [Theory]
-        [InlineData(DisplayMode.EntireProject, FilterByChoice.All, "Wall 1|Wall 2|Door 1|Door 2|Hosted A|Hosted C|Note")]
+        [InlineData(DisplayMode.EntireProject, FilterByChoice.All, "Wall 1|Wall 2|Door 1|Door 2|Hosted A|Hosted B|Hosted C|Note")]
         [InlineData(DisplayMode.EntireProject, FilterByChoice.Walls, "Wall 1|Wall 2")]
-        [InlineData(DisplayMode.EntireProject, FilterByChoice.ModelElements, "Wall 1|Wall 2|Door 1|Door 2|Hosted A|Hosted C")]
-        [InlineData(DisplayMode.EntireProject, FilterByChoice.WithoutWarnings, "Wall 1|Door 1|Door 2|Hosted A|Hosted C|Note")]
-        [InlineData(DisplayMode.ActiveView, FilterByChoice.All, "Wall 1|Door 1|Hosted A|Note")]
+        [InlineData(DisplayMode.EntireProject, FilterByChoice.ModelElements, "Wall 1|Wall 2|Door 1|Door 2|Hosted A|Hosted B|Hosted C")]
+        [InlineData(DisplayMode.EntireProject, FilterByChoice.WithoutWarnings, "Wall 1|Door 1|Door 2|Hosted A|Hosted B|Hosted C|Note")]
+        [InlineData(DisplayMode.ActiveView, FilterByChoice.All, "Wall 1|Door 1|Hosted A|Hosted B|Note")]
         [InlineData(DisplayMode.CurrentSelection, FilterByChoice.Walls, "Door 2|Excluded item")]
         [InlineData(DisplayMode.Warnings, FilterByChoice.Doors, "Wall 2")]
         public void GetDisplayedElements_FollowsModeAndChoice(DisplayMode mode, FilterByChoice choice, string expected)
@@ -45,22 +45,18 @@ namespace LORVATOR.Tests
             Assert.Empty(ElementCollectors.GetDisplayedElements(_m.Doc, DisplayMode.ActiveView, FilterByChoice.All));
         }
 
-        // Hosted items are kept once per host id and host name: another host of the same name keeps its
-        // item, and items whose host cannot be read all share host 0.
+        // Distinct hosted items are all kept, whether they share a host or have no readable host.
         [Fact]
-        public void GetDisplayedElements_KeepsOneHostedItemPerHost()
+        public void GetDisplayedElements_KeepsDistinctHostedItems()
         {
             Category hosted = _m.Doc.Settings.Categories.Cast<Category>().Single(c => c.Id.Value == RevitModel.HostedCategoryId);
-            Wall twin = _m.Doc.AddElement(new Wall { Name = "Wall 1", Category = _m.Walls });
-            Element onTwin = _m.Doc.AddElement(new Element { Name = "Hosted D", Category = hosted });
-            onTwin.AddParameter(BuiltInParameter.HOST_ID_PARAM, "Host", StorageType.ElementId, twin.Id);
             _m.Doc.AddElement(new Element { Name = "Loose E", Category = hosted });
             _m.Doc.AddElement(new Element { Name = "Loose F", Category = hosted });
 
             var names = ElementCollectors.GetDisplayedElements(_m.Doc, DisplayMode.EntireProject, FilterByChoice.All)
                 .Where(e => e.Category.Id.Value == RevitModel.HostedCategoryId).Select(e => e.Name);
 
-            Assert.Equal(new[] { "Hosted A", "Hosted C", "Hosted D", "Loose E" }, names);
+            Assert.Equal(new[] { "Hosted A", "Hosted B", "Hosted C", "Loose E", "Loose F" }, names);
         }
 
         [Theory]

@@ -16,7 +16,7 @@ namespace LORVATOR.Tests
     [Collection("ModelExplorerSettings")]
     public class ModelExplorerViewModelTests
     {
-        private const string AllElements = "Doors: Door 1, Door 2 | Hosted: Hosted A, Hosted C | Notes: Note | Walls: Wall 1, Wall 2";
+        private const string AllElements = "Doors: Door 1, Door 2 | Hosted: Hosted A, Hosted B, Hosted C | Notes: Note | Walls: Wall 1, Wall 2";
 
         private readonly RevitModel _m = RevitModel.Build();
         private readonly ModelExplorerViewModel _vm;
@@ -30,7 +30,7 @@ namespace LORVATOR.Tests
 
         [Theory]
         [InlineData(DisplayMode.EntireProject, FilterByChoice.All, AllElements)]
-        [InlineData(DisplayMode.ActiveView, FilterByChoice.All, "Doors: Door 1 | Hosted: Hosted A | Notes: Note | Walls: Wall 1")]
+        [InlineData(DisplayMode.ActiveView, FilterByChoice.All, "Doors: Door 1 | Hosted: Hosted A, Hosted B | Notes: Note | Walls: Wall 1")]
         [InlineData(DisplayMode.Warnings, FilterByChoice.All, "Walls: Wall 2")]
         [InlineData(DisplayMode.EntireProject, FilterByChoice.Doors, "Doors: Door 1, Door 2")]
         public void Tree_FollowsDisplayModeAndCategoryChoice(DisplayMode mode, FilterByChoice choice, string expected)
@@ -54,7 +54,7 @@ namespace LORVATOR.Tests
         }
 
         [Fact]
-        public void RuleRow_EqualsLabelRunsEquality_AndClearRestoresTree()
+        public void RuleRow_LabelsRunTheirOperators_AndClearRestoresTree()
         {
             _m.Door2.AddParameter("Comments", StorageType.String, "exterior door");
             _vm.AddRuleCommand.Execute(null);
@@ -68,6 +68,11 @@ namespace LORVATOR.Tests
             row.Value = "EXTERIOR";
             _vm.ApplyRulesCommand.Execute(null);
             Assert.Equal("Walls: Wall 1", Tree());
+
+            row.SelectedOperatorLabel = "Has a value";
+            Assert.False(row.NeedsValue);
+            _vm.ApplyRulesCommand.Execute(null);
+            Assert.Equal("Doors: Door 2 | Walls: Wall 1, Wall 2", Tree());
 
             _vm.ClearRulesCommand.Execute(null);
             Assert.Empty(_vm.Rules);

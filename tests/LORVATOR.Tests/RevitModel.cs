@@ -8,7 +8,7 @@ namespace LORVATOR.Tests
     /// <summary>
     /// A small model in the Revit stand-in: two levels with a floor plan each ("Level 1" active), a sheet,
     /// a wall type, on each level a wall with a door hosted on it, three hosted items (A and B share
-    /// host Wall 1, so B is a duplicate; C is on Wall 2), an item of an excluded category, a note owned
+    /// host Wall 1; C is on Wall 2), an item of an excluded category, a note owned
     /// by plan 1, a link instance, and one warning on Wall 2.
     /// </summary>
     public sealed class RevitModel

@@ -291,7 +291,17 @@ namespace App.Licensing
 
         private void OnIdling(object sender, IdlingEventArgs e)
         {
-            if (isDisposed) return;
+            if (isDisposed)
+            {
+                // Idling runs in the host's API context, so a stopped controller releases its
+                // host event subscriptions and the external event here, on the next tick.
+                uiApplication.Application.DocumentChanged -= OnDocumentChanged;
+                uiApplication.Application.DocumentClosing -= OnDocumentClosing;
+                uiApplication.Idling -= OnIdling;
+                uiApplication.ViewActivated -= OnViewActivated;
+                externalEvent.Dispose();
+                return;
+            }
             if (uiDocument == null) return;
 
             try
@@ -695,6 +705,7 @@ namespace App.Licensing
 
             actionHandler.QueueAction(app =>
             {
+                bool reported = false;
                 try
                 {
                     if (isDisposed) return;
@@ -706,15 +717,16 @@ namespace App.Licensing
                         t.Commit();
                         // The count comes from Delete and includes dependent elements removed
                         // along with the requested ones, so it can exceed idList.Count.
+                        reported = true;
                         onCompleted?.Invoke(deleted != null ? deleted.Count : 0);
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.Error(Messages.Bg(), ex);
-                    // The callback always runs, with 0 on failure, so callers waiting on it are
-                    // released.
-                    onCompleted?.Invoke(0);
+                    // The callback always runs once, with 0 on failure, so callers waiting on it
+                    // are released; a callback that itself throws is not called again.
+                    if (!reported) onCompleted?.Invoke(0);
                 }
             });
             externalEvent.Raise();
@@ -787,8 +799,8 @@ namespace App.Licensing
             // Waits at most ten seconds for the queued action to run on the API context. If the
             // wait runs out, the method returns whatever "success" holds at that moment, which is
             // false unless the action has already set it. The queued action may still run
-            // afterwards.
-            completionEvent.WaitOne(TimeSpan.FromSeconds(10));
+            // afterwards, so the wait handle is disposed only once the action has signalled it.
+            if (completionEvent.WaitOne(TimeSpan.FromSeconds(10))) completionEvent.Dispose();
 
             return success;
         }
@@ -859,6 +871,8 @@ namespace App.Licensing
                 }
                 catch (Exception ex)
                 {
+                    // The transaction was rolled back, so none of the counted writes remain.
+                    updatedCount = 0;
                     Logger.Error(Messages.JV() + parameterName + Messages.JW() + idList.Count + Messages.Bp(), ex);
                 }
                 finally
@@ -870,8 +884,9 @@ namespace App.Licensing
 
             // Waits at most thirty seconds, a longer limit than the single-element setter, because
             // the action loops over every id. On timeout the count returned is whatever the action
-            // has reached so far, and it may still grow.
-            completionEvent.WaitOne(TimeSpan.FromSeconds(30));
+            // has reached so far, and it may still grow; the wait handle is then left undisposed
+            // for the action to signal.
+            if (completionEvent.WaitOne(TimeSpan.FromSeconds(30))) completionEvent.Dispose();
 
             return updatedCount;
         }
@@ -967,8 +982,9 @@ namespace App.Licensing
 
         public void Dispose()
         {
-            // The event handlers registered in the constructor stay attached. The flag makes each
-            // of them return at once, and clearing the delegates drops the subscribers.
+            // The flag makes each event handler registered in the constructor return at once, and
+            // clearing the delegates drops the subscribers; the next Idling tick detaches the
+            // handlers and releases the external event.
             isDisposed = true;
 
             elementsChanged = null;

@@ -106,12 +106,13 @@ namespace App.Licensing
             return list;
         }
 
-        // Elements of this category that share a host and host value string are kept once.
+        // An element of this category that is listed more than once on the same host is kept once;
+        // distinct elements sharing a host are all kept.
         private static List<Element> RemoveDuplicateHostedElements(List<Element> list)
         {
-            // Keys look like "hostId|hostValueString"; for example host 12345 whose value string
-            // is "Wall 1" gives "12345|Wall 1".
-            var seenFaceTrackingKeys = new HashSet<string>(); // Host|PanelKey
+            // Keys look like "hostId|hostValueString|elementId"; for example element 678 on host
+            // 12345 whose value string is "Wall 1" gives "12345|Wall 1|678".
+            var seenFaceTrackingKeys = new HashSet<string>(); // Host|PanelKey|Element
             var uniqueByFaceTracking = new List<Element>(list.Count);
 
             foreach (var el in list)
@@ -121,7 +122,7 @@ namespace App.Licensing
                 if (el?.Category != null && ElementLookup.GetIdValue(el.Category.Id) == DedupedCategoryId)
                 {
                     // If the host can't be read, hostId stays 0, so every such element falls under
-                    // host 0 and is told apart only by its value string.
+                    // host 0 and is told apart by its own id.
                     long hostId = 0;
                     try
                     {
@@ -140,7 +141,7 @@ namespace App.Licensing
                     }
                     catch { }
 
-                    string uniqueKey = $"{hostId}|{panelKey ?? string.Empty}";
+                    string uniqueKey = $"{hostId}|{panelKey ?? string.Empty}|{ElementLookup.GetIdValue(el.Id)}";
                     // The first element with a given key is kept and later ones are skipped.
                     if (!seenFaceTrackingKeys.Add(uniqueKey))
                         continue;

@@ -160,7 +160,9 @@ namespace LORVATOR.Views
         // Single-click on a matching tree node focuses its panel.
         private void TreeView_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            ProjectElement element = (sender as TreeView)?.SelectedItem as ProjectElement;
+            // The clicked node is read from the element under the mouse, since the tree's selection
+            // still holds the previous node during this preview.
+            ProjectElement element = (e.OriginalSource as FrameworkElement)?.DataContext as ProjectElement;
 
             // Only sheet elements with an id get panel focus; clicks on every other node fall
             // through to normal tree behaviour.
