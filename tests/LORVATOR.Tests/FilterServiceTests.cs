@@ -36,9 +36,9 @@ namespace LORVATOR.Tests
         [InlineData(false, "Wall 2|Door 2")]
         public void FilterElements_JoinsRulesWithAndOrOr(bool matchAll, string expected)
         {
-            var onLevel2 = new FilterRule { ParameterName = FilterService.LevelKey, Operator = ItemKind.Member2, Value = "level 2" };
-            var wide = new FilterRule { ParameterName = "Width", Operator = ItemKind.Member4, Value = "250" };
-            var blank = new FilterRule { ParameterName = " ", Operator = ItemKind.Member2, Value = "x" };
+            var onLevel2 = new FilterRule { ParameterName = FilterService.LevelKey, Operator = ItemKind.Equal, Value = "level 2" };
+            var wide = new FilterRule { ParameterName = "Width", Operator = ItemKind.GreaterThan, Value = "250" };
+            var blank = new FilterRule { ParameterName = " ", Operator = ItemKind.Equal, Value = "x" };
 
             Assert.Equal(expected, Filter(matchAll, onLevel2, wide, blank));
         }
@@ -46,26 +46,26 @@ namespace LORVATOR.Tests
         [Fact]
         public void FilterElements_WithOnlyBlankRules_MatchesNothing()
         {
-            Assert.Empty(Filter(false, new FilterRule { ParameterName = "", Operator = ItemKind.Member0 }));
+            Assert.Empty(Filter(false, new FilterRule { ParameterName = "", Operator = ItemKind.Contains }));
         }
 
         // Member0..9: contains, not contains, equals, not equals, greater, less, has value, empty, yes, no.
         // "Width" reads "200 mm" / "300 mm": compared as numbers when both sides parse, else as text.
         [Theory]
-        [InlineData("Mark", ItemKind.Member0, "d", "Door 1|Door 2")]
-        [InlineData("Mark", ItemKind.Member1, "1", "Wall 1|Wall 2|Door 2")]
-        [InlineData("Mark", ItemKind.Member2, "d1", "Door 1")]
-        [InlineData("Mark", ItemKind.Member3, "d1", "Wall 1|Wall 2|Door 2")]
-        [InlineData("Width", ItemKind.Member4, "3", "Wall 1|Wall 2")]
-        [InlineData("Width", ItemKind.Member5, "1,000.5 mm", "Wall 1|Wall 2|Door 1|Door 2")]
-        [InlineData("Width", ItemKind.Member4, "250 mm", "Wall 2")]
-        [InlineData("Width", ItemKind.Member6, null, "Wall 1|Wall 2")]
-        [InlineData("Width", ItemKind.Member7, null, "Door 1|Door 2")]
-        [InlineData("__builtin:Pinned__", ItemKind.Member8, null, "Door 1")]
-        [InlineData("__builtin:Pinned__", ItemKind.Member9, null, "Wall 1|Wall 2|Door 2")]
-        [InlineData("Fire Rating", ItemKind.Member2, "60", "Wall 1|Wall 2")]
-        [InlineData("__builtin:FamilyName__", ItemKind.Member0, "basic", "Wall 1|Wall 2")]
-        [InlineData("Host", ItemKind.Member2, "wall 1", "Door 1")]
+        [InlineData("Mark", ItemKind.Contains, "d", "Door 1|Door 2")]
+        [InlineData("Mark", ItemKind.DoesNotContain, "1", "Wall 1|Wall 2|Door 2")]
+        [InlineData("Mark", ItemKind.Equal, "d1", "Door 1")]
+        [InlineData("Mark", ItemKind.DoesNotEqual, "d1", "Wall 1|Wall 2|Door 2")]
+        [InlineData("Width", ItemKind.GreaterThan, "3", "Wall 1|Wall 2")]
+        [InlineData("Width", ItemKind.LessThan, "1,000.5 mm", "Wall 1|Wall 2|Door 1|Door 2")]
+        [InlineData("Width", ItemKind.GreaterThan, "250 mm", "Wall 2")]
+        [InlineData("Width", ItemKind.HasValue, null, "Wall 1|Wall 2")]
+        [InlineData("Width", ItemKind.HasNoValue, null, "Door 1|Door 2")]
+        [InlineData("__builtin:Pinned__", ItemKind.IsYes, null, "Door 1")]
+        [InlineData("__builtin:Pinned__", ItemKind.IsNo, null, "Wall 1|Wall 2|Door 2")]
+        [InlineData("Fire Rating", ItemKind.Equal, "60", "Wall 1|Wall 2")]
+        [InlineData("__builtin:FamilyName__", ItemKind.Contains, "basic", "Wall 1|Wall 2")]
+        [InlineData("Host", ItemKind.Equal, "wall 1", "Door 1")]
         public void FilterElements_AppliesEachOperator(string parameter, ItemKind op, string value, string expected)
         {
             Assert.Equal(expected, Filter(true, new FilterRule { ParameterName = parameter, Operator = op, Value = value }));
@@ -93,7 +93,7 @@ namespace LORVATOR.Tests
             _m.Wall2.WorksetId = b.Id;
 
             Assert.Equal(new[] { "core", "Shell" }, _service.GetFilterValues(FilterService.WorksetKey));
-            Assert.Equal("Wall 2", Filter(true, new FilterRule { ParameterName = FilterService.WorksetKey, Operator = ItemKind.Member2, Value = "shell" }));
+            Assert.Equal("Wall 2", Filter(true, new FilterRule { ParameterName = FilterService.WorksetKey, Operator = ItemKind.Equal, Value = "shell" }));
         }
     }
 }

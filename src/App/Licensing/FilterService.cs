@@ -250,17 +250,17 @@ namespace App.Licensing
 
             // These four operators return before the value is compared, so they ignore row.Value;
             // presence checks count a missing or valueless parameter as empty.
-            if (row.Operator == ItemKind.Member6)
+            if (row.Operator == ItemKind.HasValue)
                 return isValid && !string.IsNullOrWhiteSpace(actual);
-            if (row.Operator == ItemKind.Member7)
+            if (row.Operator == ItemKind.HasNoValue)
                 return !isValid || string.IsNullOrWhiteSpace(actual);
             // This branch does not check isValid, but a missing parameter resolves to an empty
             // string, which IsBoolTrue rejects anyway.
-            if (row.Operator == ItemKind.Member8)
+            if (row.Operator == ItemKind.IsYes)
                 return IsBoolTrue(actual);
             // Requires a resolved value, so an element lacking the parameter matches neither this
             // operator nor the one above.
-            if (row.Operator == ItemKind.Member9)
+            if (row.Operator == ItemKind.IsNo)
                 return isValid && !IsBoolTrue(actual);
 
             string threshold = row.Value ?? string.Empty;
@@ -268,28 +268,28 @@ namespace App.Licensing
 
             switch (row.Operator)
             {
-                case ItemKind.Member0:
+                case ItemKind.Contains:
                     // An empty threshold is found at index 0 of any string, so this matches every
                     // element when row.Value is null or blank; the negated case below then matches
                     // none.
                     return actual.IndexOf(threshold, StringComparison.OrdinalIgnoreCase) >= 0;
-                case ItemKind.Member1:
+                case ItemKind.DoesNotContain:
                     return actual.IndexOf(threshold, StringComparison.OrdinalIgnoreCase) < 0;
-                case ItemKind.Member2:
+                case ItemKind.Equal:
                     return string.Equals(actual, threshold, StringComparison.OrdinalIgnoreCase);
-                case ItemKind.Member3:
+                case ItemKind.DoesNotEqual:
                     return !string.Equals(actual, threshold, StringComparison.OrdinalIgnoreCase);
-                case ItemKind.Member4:
-                case ItemKind.Member5:
+                case ItemKind.GreaterThan:
+                case ItemKind.LessThan:
                     // Compares numerically only when both sides parse; otherwise it falls back to
                     // a case-insensitive ordinal string order, so "10" vs "9" orders by text
                     // unless both parse.
                     if (TryParseDouble(actual, out double actN) &&
                         TryParseDouble(threshold, out double thrN))
-                        return row.Operator == ItemKind.Member4
+                        return row.Operator == ItemKind.GreaterThan
                             ? actN > thrN : actN < thrN;
                     int cmp = string.Compare(actual, threshold, StringComparison.OrdinalIgnoreCase);
-                    return row.Operator == ItemKind.Member4 ? cmp > 0 : cmp < 0;
+                    return row.Operator == ItemKind.GreaterThan ? cmp > 0 : cmp < 0;
                 default:
                     return false;
             }

@@ -15,16 +15,16 @@ namespace App.Licensing {
         void Log(string p0, System.Exception p1 = null);
     }
     public enum ItemKind {
-        Member0,
-        Member1,
-        Member2,
-        Member3,
-        Member4,
-        Member5,
-        Member6,
-        Member7,
-        Member8,
-        Member9
+        Contains,
+        DoesNotContain,
+        Equal,
+        DoesNotEqual,
+        GreaterThan,
+        LessThan,
+        HasValue,
+        HasNoValue,
+        IsYes,
+        IsNo
     }
     public enum Toggle {
         Member0,

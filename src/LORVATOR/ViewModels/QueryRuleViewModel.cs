@@ -36,16 +36,16 @@ namespace LORVATOR.ViewModels
         /// </summary>
         private static readonly ItemKind[] operatorValues =
         {
-            ItemKind.Member0,
-            ItemKind.Member1,
-            ItemKind.Member2,
-            ItemKind.Member3,
-            ItemKind.Member4,
-            ItemKind.Member5,
-            ItemKind.Member6,
-            ItemKind.Member7,
-            ItemKind.Member8,
-            ItemKind.Member9
+            ItemKind.Contains,
+            ItemKind.DoesNotContain,
+            ItemKind.Equal,
+            ItemKind.DoesNotEqual,
+            ItemKind.GreaterThan,
+            ItemKind.LessThan,
+            ItemKind.HasValue,
+            ItemKind.HasNoValue,
+            ItemKind.IsYes,
+            ItemKind.IsNo
         };
 
         private string field;
@@ -126,7 +126,7 @@ namespace LORVATOR.ViewModels
         public string SelectedOperatorLabel
         {
             // Assumes op is always one of operatorValues; with no operator chosen it holds the
-            // enum default, which reads correctly only if that default is Member0.
+            // enum default, which reads correctly only if that default is Contains.
             get => OperatorOptions[Array.IndexOf(operatorValues, op)];
             set
             {
@@ -147,8 +147,8 @@ namespace LORVATOR.ViewModels
         /// <summary>
         /// The last four operators (has a value, has no value, is Yes, is No) need no value.
         /// </summary>
-        public bool NeedsValue => op != ItemKind.Member6 && op != ItemKind.Member7
-                                  && op != ItemKind.Member8 && op != ItemKind.Member9;
+        public bool NeedsValue => op != ItemKind.HasValue && op != ItemKind.HasNoValue
+                                  && op != ItemKind.IsYes && op != ItemKind.IsNo;
 
         /// <summary>
         /// Raw string value of the rule.
