@@ -31,12 +31,12 @@ namespace App.Licensing {
         Member1
     }
     internal enum Stage {
-        Member0,
-        Member1,
-        Member2,
-        Member3,
-        Member4,
-        Member5
+        Text,
+        Bool,
+        Long,
+        Null,
+        Array,
+        Unset
     }
     public enum Direction {
         Member0,

@@ -14,22 +14,22 @@ internal struct StoredValue
     internal Stage Kind;
 
     /// <summary>
-    /// String value. Valid when <see cref="Kind"/> == <see cref="Stage.Member0"/>.
+    /// String value. Valid when <see cref="Kind"/> == <see cref="Stage.Text"/>.
     /// </summary>
     internal string TextValue;
 
     /// <summary>
-    /// Boolean value. Valid when <see cref="Kind"/> == <see cref="Stage.Member1"/>.
+    /// Boolean value. Valid when <see cref="Kind"/> == <see cref="Stage.Bool"/>.
     /// </summary>
     internal bool BoolValue;
 
     /// <summary>
-    /// Long integer value. Valid when <see cref="Kind"/> == <see cref="Stage.Member2"/>.
+    /// Long integer value. Valid when <see cref="Kind"/> == <see cref="Stage.Long"/>.
     /// </summary>
     internal long LongValue;
 
     /// <summary>
-    /// String array value. Valid when <see cref="Kind"/> == <see cref="Stage.Member4"/>.
+    /// String array value. Valid when <see cref="Kind"/> == <see cref="Stage.Array"/>.
     /// </summary>
     internal string[] ArrayValue;
 
@@ -41,7 +41,7 @@ internal struct StoredValue
         // Starting from default leaves every other payload field zeroed or null, so a getter for
         // the wrong kind never sees stale data.
         StoredValue result = default;
-        result.Kind = Stage.Member0;
+        result.Kind = Stage.Text;
         result.TextValue = value;
         return result;
     }
@@ -52,7 +52,7 @@ internal struct StoredValue
     internal static StoredValue FromBool(bool value)
     {
         StoredValue result = default;
-        result.Kind = Stage.Member1;
+        result.Kind = Stage.Bool;
         result.BoolValue = value;
         return result;
     }
@@ -63,7 +63,7 @@ internal struct StoredValue
     internal static StoredValue FromLong(long value)
     {
         StoredValue result = default;
-        result.Kind = Stage.Member2;
+        result.Kind = Stage.Long;
         result.LongValue = value;
         return result;
     }
@@ -74,7 +74,7 @@ internal struct StoredValue
     internal static StoredValue FromArray(string[] value)
     {
         StoredValue result = default;
-        result.Kind = Stage.Member4;
+        result.Kind = Stage.Array;
         result.ArrayValue = value;
         return result;
     }
@@ -82,12 +82,12 @@ internal struct StoredValue
     /// <summary>
     /// Shared field of the null kind.
     /// </summary>
-    internal static readonly StoredValue NullValue = new StoredValue { Kind = Stage.Member3 };
+    internal static readonly StoredValue NullValue = new StoredValue { Kind = Stage.Null };
 
     /// <summary>
     /// Shared field of the unset kind.
     /// </summary>
-    internal static readonly StoredValue UnsetValue = new StoredValue { Kind = Stage.Member5 };
+    internal static readonly StoredValue UnsetValue = new StoredValue { Kind = Stage.Unset };
 }
 
 /// <summary>
@@ -130,7 +130,7 @@ internal sealed class ValueStore
         StoredValue entry;
         // Both conditions must hold; a key present under another kind returns false with the
         // output left at null.
-        if (values.TryGetValue(key, out entry) && entry.Kind == Stage.Member0)
+        if (values.TryGetValue(key, out entry) && entry.Kind == Stage.Text)
         {
             value = entry.TextValue;
             return true;
@@ -145,7 +145,7 @@ internal sealed class ValueStore
     {
         value = false;
         StoredValue entry;
-        if (values.TryGetValue(key, out entry) && entry.Kind == Stage.Member1)
+        if (values.TryGetValue(key, out entry) && entry.Kind == Stage.Bool)
         {
             value = entry.BoolValue;
             return true;
@@ -162,7 +162,7 @@ internal sealed class ValueStore
         // stored zero from a miss.
         value = 0L;
         StoredValue entry;
-        if (values.TryGetValue(key, out entry) && entry.Kind == Stage.Member2)
+        if (values.TryGetValue(key, out entry) && entry.Kind == Stage.Long)
         {
             value = entry.LongValue;
             return true;
@@ -177,7 +177,7 @@ internal sealed class ValueStore
     {
         value = null;
         StoredValue entry;
-        if (values.TryGetValue(key, out entry) && entry.Kind == Stage.Member4)
+        if (values.TryGetValue(key, out entry) && entry.Kind == Stage.Array)
         {
             value = entry.ArrayValue;
             return true;
@@ -187,7 +187,7 @@ internal sealed class ValueStore
 
     /// <summary>
     /// Look up a string configuration field by name. Treats explicit-null
-    /// values (<see cref="Stage.Member3"/>) as success and sets the output
+    /// values (<see cref="Stage.Null"/>) as success and sets the output
     /// to null; missing keys return false.
     /// </summary>
     internal bool TryGetTextOrNull(string key, out string value)
@@ -195,17 +195,17 @@ internal sealed class ValueStore
         value = null;
         StoredValue entry;
         // A missing key fails here before the kind checks, so null is reported only for a key
-        // actually stored as Member3.
+        // actually stored as Null.
         if (!values.TryGetValue(key, out entry))
         {
             return false;
         }
-        if (entry.Kind == Stage.Member0)
+        if (entry.Kind == Stage.Text)
         {
             value = entry.TextValue;
             return true;
         }
-        if (entry.Kind == Stage.Member3)
+        if (entry.Kind == Stage.Null)
         {
             value = null;
             return true;
