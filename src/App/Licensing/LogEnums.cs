@@ -5,14 +5,14 @@ namespace App.Licensing {
         Member2
     }
     public interface ILogger {
-        void Log(string p0);
-        void LogWarning(string p0);
-        void LogError(string p0);
+        void Log(string message);
+        void LogWarning(string message);
+        void LogError(string message);
         /// <summary>
         /// A one-argument call binds to Log(string) above, because C# prefers the overload that
         /// needs no default, so this overload runs only when an exception is passed.
         /// </summary>
-        void Log(string p0, System.Exception p1 = null);
+        void Log(string message, System.Exception exception = null);
     }
     public enum ItemKind {
         Contains,
