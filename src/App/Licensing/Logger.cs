@@ -27,12 +27,6 @@ namespace App.Licensing
 
         public static void Warning(string message, Exception exception) => Write("WARN", message, exception);
 
-        public static void A(string message, Exception exception = null) => Log(message, exception);
-
-        public static void B(string message) => LogWarning(message);
-
-        public static void a(string message) => LogInfo(message);
-
         private static void Write(string level, string message, Exception exception)
         {
             try

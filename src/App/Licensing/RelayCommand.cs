@@ -3,12 +3,12 @@ using System.Windows.Input;
 
 namespace App.Licensing
 {
-    public class RelayCommand<T0> : ICommand
+    public class RelayCommand<T> : ICommand
     {
-        private readonly Action<T0> _execute;
-        private readonly Func<T0, bool> _canExecute;
+        private readonly Action<T> _execute;
+        private readonly Func<T, bool> _canExecute;
 
-        public RelayCommand(Action<T0> execute, Func<T0, bool> canExecute = null)
+        public RelayCommand(Action<T> execute, Func<T, bool> canExecute = null)
         {
             _execute = execute ?? throw new ArgumentNullException(Localization.Messages.Hc());
             _canExecute = canExecute;
@@ -26,16 +26,16 @@ namespace App.Licensing
 
         public bool CanExecute(object parameter)
         {
-            // A null parameter is only accepted when T0 can hold null; for a value type the cast
+            // A null parameter is only accepted when T can hold null; for a value type the cast
             // below would throw, so the command reports itself as disabled instead.
             if (parameter == null)
             {
-                if (default(T0) != null)
+                if (default(T) != null)
                 {
                     return false;
                 }
             }
-            return _canExecute == null || _canExecute((T0)parameter);
+            return _canExecute == null || _canExecute((T)parameter);
         }
 
         /// <summary>
@@ -46,11 +46,11 @@ namespace App.Licensing
         {
             try
             {
-                _execute((T0)parameter);
+                _execute((T)parameter);
             }
             catch (Exception ex)
             {
-                Logger.A(Localization.Messages.HD(), ex);
+                Logger.Log(Localization.Messages.HD(), ex);
             }
         }
 

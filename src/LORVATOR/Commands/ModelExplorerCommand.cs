@@ -41,7 +41,7 @@ namespace LORVATOR.Commands
                 // modals or double-creating the explorer dialog.
                 if (System.Threading.Interlocked.CompareExchange(ref _isDialogOpen, 1, 0) != 0)
                 {
-                    Logger.B(Localization.Messages.Hd());
+                    Logger.LogWarning(Localization.Messages.Hd());
                     MessageBoxHelper.ml(commandData.Application.MainWindowHandle, Localization.Messages.Q(), Localization.Messages.HE(), Localization.Messages.He(), MessageBoxHelper.MessageIcon.A);
                     return Result.Cancelled;
                 }
@@ -78,7 +78,7 @@ namespace LORVATOR.Commands
                 {
                     result = _cachedLicenseResult;
                     statusMessage = _cachedLicenseStatusMessage ?? Localization.Messages.HG();
-                    Logger.A(Localization.Messages.Hg() + sinceLastCheck.TotalSeconds.ToString(Localization.Messages.HH()) + Localization.Messages.Hh());
+                    Logger.LogError(Localization.Messages.Hg() + sinceLastCheck.TotalSeconds.ToString(Localization.Messages.HH()) + Localization.Messages.Hh());
                 }
                 else
                 {
@@ -89,7 +89,7 @@ namespace LORVATOR.Commands
                         System.Threading.Interlocked.Exchange(ref _isDialogOpen, 0);
                         if (result.WasCancelled)
                         {
-                            Logger.a(Localization.Messages.HI());
+                            Logger.LogInfo(Localization.Messages.HI());
                             return Result.Cancelled;
                         }
 
@@ -119,12 +119,12 @@ namespace LORVATOR.Commands
                     {
                         _cachedDialog.Show();
                         _cachedDialog.Activate();
-                        Logger.a(Localization.Messages.HK());
+                        Logger.LogInfo(Localization.Messages.HK());
                         return Result.Succeeded;
                     }
                     catch (Exception ex)
                     {
-                        Logger.B(Localization.Messages.Hk() + ex.Message);
+                        Logger.LogWarning(Localization.Messages.Hk() + ex.Message);
                         // A failed re-show drops the cached window without releasing the seat, and
                         // execution falls through to build a new dialog.
                         DisposeCachedDialog(false);
@@ -146,11 +146,11 @@ namespace LORVATOR.Commands
                     try
                     {
                         LORVATOR.Models.ModelExplorerSettings.Instance.DisplayMode = LORVATOR.Models.DisplayMode.ActiveView;
-                        Logger.A(Localization.Messages.HL());
+                        Logger.LogError(Localization.Messages.HL());
                     }
                     catch (Exception ex)
                     {
-                        Logger.B(Localization.Messages.Hl() + ex.Message);
+                        Logger.LogWarning(Localization.Messages.Hl() + ex.Message);
                     }
 
                     _isFirstOpenInSession = false;
@@ -188,7 +188,7 @@ namespace LORVATOR.Commands
                             dialog.Hide();
                             System.Threading.Interlocked.Exchange(ref _isDialogOpen, 0);
                             _licenseManager?.SetHeartbeatPaused(false);
-                            Logger.a(Localization.Messages.JZ());
+                            Logger.LogInfo(Localization.Messages.JZ());
                         }
                         else
                         {
@@ -198,12 +198,12 @@ namespace LORVATOR.Commands
                             _cachedDialogDocument = null;
                             _licenseManager?.SetHeartbeatPaused(false);
                             System.Threading.Interlocked.Exchange(ref _isDialogOpen, 0);
-                            Logger.a(Localization.Messages.Jz());
+                            Logger.LogInfo(Localization.Messages.Jz());
                         }
                     }
                     catch (Exception closingEx)
                     {
-                        try { Logger.A(Localization.Messages.jA(), closingEx); } catch { }
+                        try { Logger.Log(Localization.Messages.jA(), closingEx); } catch { }
                         System.Threading.Interlocked.Exchange(ref _isDialogOpen, 0);
                     }
                 };
@@ -221,18 +221,18 @@ namespace LORVATOR.Commands
                         {
                             try
                             {
-                                Logger.a(Localization.Messages.Jw());
+                                Logger.LogInfo(Localization.Messages.Jw());
                                 DisposeCachedDialog(true);
                             }
                             catch (Exception innerEx)
                             {
-                                Logger.A(Localization.Messages.JX(), innerEx);
+                                Logger.Log(Localization.Messages.JX(), innerEx);
                             }
                         }));
                     }
                     catch (Exception ex)
                     {
-                        Logger.A(Localization.Messages.ja(), ex);
+                        Logger.Log(Localization.Messages.ja(), ex);
                     }
                 });
 
@@ -243,7 +243,7 @@ namespace LORVATOR.Commands
                 _cachedRevitOperationService = revitOperationService;
                 dialog.Show();
 
-                Logger.a(Localization.Messages.HM());
+                Logger.LogInfo(Localization.Messages.HM());
                 return Result.Succeeded;
             }
             catch (Exception ex)
@@ -260,7 +260,7 @@ namespace LORVATOR.Commands
                 }
                 catch { }
 
-                Logger.A(Localization.Messages.Hm(), ex);
+                Logger.Log(Localization.Messages.Hm(), ex);
 
                 var ex_inner = ex;
                 while (ex_inner.InnerException != null) ex_inner = ex_inner.InnerException;
@@ -317,7 +317,7 @@ namespace LORVATOR.Commands
             }
             catch (Exception ex)
             {
-                Logger.A(Localization.Messages.HP(), ex);
+                Logger.Log(Localization.Messages.HP(), ex);
             }
         }
 
@@ -329,7 +329,7 @@ namespace LORVATOR.Commands
             }
             catch (Exception ex)
             {
-                Logger.A(Localization.Messages.Hp(), ex);
+                Logger.Log(Localization.Messages.Hp(), ex);
             }
         }
 
@@ -369,7 +369,7 @@ namespace LORVATOR.Commands
             }
             catch (Exception ex)
             {
-                Logger.A(Localization.Messages.HQ(), ex);
+                Logger.Log(Localization.Messages.HQ(), ex);
             }
         }
 
@@ -382,7 +382,7 @@ namespace LORVATOR.Commands
             }
             catch (Exception ex)
             {
-                Logger.A(Localization.Messages.Jy(), ex);
+                Logger.Log(Localization.Messages.Jy(), ex);
             }
         }
 
