@@ -8,22 +8,19 @@ namespace App.Licensing
     /// </summary>
     public static class MessageBoxHelper
     {
-        /// <summary>
-        /// A shows the warning icon, a the error icon.
-        /// </summary>
         public enum MessageIcon
         {
-            A,
-            a
+            Warning,
+            Error
         }
 
-        public static void ml(IntPtr owner, string title, string instruction, string message, MessageIcon icon)
+        public static void Show(IntPtr owner, string title, string instruction, string message, MessageIcon icon)
         {
             var dialog = new TaskDialog(title)
             {
                 MainInstruction = instruction,
                 MainContent = message,
-                MainIcon = icon == MessageIcon.A ? TaskDialogIcon.TaskDialogIconWarning : TaskDialogIcon.TaskDialogIconError
+                MainIcon = icon == MessageIcon.Warning ? TaskDialogIcon.TaskDialogIconWarning : TaskDialogIcon.TaskDialogIconError
             };
             dialog.Show();
         }

@@ -42,7 +42,7 @@ namespace LORVATOR.Commands
                 if (System.Threading.Interlocked.CompareExchange(ref _isDialogOpen, 1, 0) != 0)
                 {
                     Logger.LogWarning(Localization.Messages.Hd());
-                    MessageBoxHelper.ml(commandData.Application.MainWindowHandle, Localization.Messages.Q(), Localization.Messages.HE(), Localization.Messages.He(), MessageBoxHelper.MessageIcon.A);
+                    MessageBoxHelper.Show(commandData.Application.MainWindowHandle, Localization.Messages.Q(), Localization.Messages.HE(), Localization.Messages.He(), MessageBoxHelper.MessageIcon.Warning);
                     return Result.Cancelled;
                 }
 
@@ -53,7 +53,7 @@ namespace LORVATOR.Commands
                 if (doc == null)
                 {
                     System.Threading.Interlocked.Exchange(ref _isDialogOpen, 0);
-                    MessageBoxHelper.ml(uiApp.MainWindowHandle, Localization.Messages.Q(), Localization.Messages.HF(), Localization.Messages.Hf(), MessageBoxHelper.MessageIcon.A);
+                    MessageBoxHelper.Show(uiApp.MainWindowHandle, Localization.Messages.Q(), Localization.Messages.HF(), Localization.Messages.Hf(), MessageBoxHelper.MessageIcon.Warning);
                     return Result.Cancelled;
                 }
 
@@ -93,7 +93,7 @@ namespace LORVATOR.Commands
                             return Result.Cancelled;
                         }
 
-                        MessageBoxHelper.ml(mainWindowHandle, Localization.Messages.Hi(), Localization.Messages.HJ(), result.Message ?? Localization.Messages.Hj(), MessageBoxHelper.MessageIcon.a);
+                        MessageBoxHelper.Show(mainWindowHandle, Localization.Messages.Hi(), Localization.Messages.HJ(), result.Message ?? Localization.Messages.Hj(), MessageBoxHelper.MessageIcon.Error);
 
                         return Result.Cancelled;
                     }
@@ -378,7 +378,7 @@ namespace LORVATOR.Commands
             try
             {
                 DisposeCachedDialog(true);
-                MessageBoxHelper.ml(IntPtr.Zero, Localization.Messages.Hi(), Localization.Messages.Jx(), Localization.Messages.JY(), MessageBoxHelper.MessageIcon.a);
+                MessageBoxHelper.Show(IntPtr.Zero, Localization.Messages.Hi(), Localization.Messages.Jx(), Localization.Messages.JY(), MessageBoxHelper.MessageIcon.Error);
             }
             catch (Exception ex)
             {
