@@ -6,9 +6,8 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using App.Licensing;
-using ModelExplorer = LORVATOR.Views.ModelExplorerDialog;
-using ModelExplorerViewModel = LORVATOR.ViewModels.ModelExplorerViewModel;
-using RevitOperationService = App.Licensing.DocumentSyncController;
+using LORVATOR.ViewModels;
+using LORVATOR.Views;
 
 namespace LORVATOR.Commands
 {
@@ -27,9 +26,9 @@ namespace LORVATOR.Commands
         private static DateTime _lastLicenseCheckAt = DateTime.MinValue;
         private static bool _isFirstOpenInSession = true;              // Reset ActiveView default on first launch only, not reopens
 
-        private static ModelExplorer _cachedDialog;                     // Modeless dialog cache
+        private static ModelExplorerDialog _cachedDialog;               // Modeless dialog cache
         private static Document _cachedDialogDocument;                  // Doc that owns the cached dialog; cleared when doc invalidates
-        private static RevitOperationService _cachedRevitOperationService;
+        private static DocumentSyncController _cachedSyncController;
         private static bool _forceCloseCachedDialog;
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
@@ -156,9 +155,9 @@ namespace LORVATOR.Commands
                     _isFirstOpenInSession = false;
                 }
 
-                var revitOperationService = new RevitOperationService(doc, uiDoc);
-                var viewModel = new ModelExplorerViewModel(doc, uiDoc, statusMessage, revitOperationService);
-                var dialog = new ModelExplorer(viewModel);
+                var syncController = new DocumentSyncController(doc, uiDoc);
+                var viewModel = new ModelExplorerViewModel(doc, uiDoc, statusMessage, syncController);
+                var dialog = new ModelExplorerDialog(viewModel);
 
                 if (mainWindowHandle != IntPtr.Zero)
                 {
@@ -192,8 +191,8 @@ namespace LORVATOR.Commands
                         }
                         else
                         {
-                            try { _cachedRevitOperationService?.Dispose(); } catch { }
-                            _cachedRevitOperationService = null;
+                            try { _cachedSyncController?.Dispose(); } catch { }
+                            _cachedSyncController = null;
                             _cachedDialog = null;
                             _cachedDialogDocument = null;
                             _licenseManager?.SetHeartbeatPaused(false);
@@ -211,7 +210,7 @@ namespace LORVATOR.Commands
                 dialog.Closed += (s, e) => System.Threading.Interlocked.Exchange(ref _isDialogOpen, 0);
 
                 // Document closing: tear the dialog down on its dispatcher.
-                revitOperationService.AddDocumentClosing(() =>
+                syncController.AddDocumentClosing(() =>
                 {
                     try
                     {
@@ -240,7 +239,7 @@ namespace LORVATOR.Commands
                 // fired during Show can find and dispose this dialog.
                 _cachedDialog = dialog;
                 _cachedDialogDocument = doc;
-                _cachedRevitOperationService = revitOperationService;
+                _cachedSyncController = syncController;
                 dialog.Show();
 
                 Logger.LogInfo(Localization.Messages.HM());
@@ -262,10 +261,10 @@ namespace LORVATOR.Commands
 
                 Logger.Log(Localization.Messages.Hm(), ex);
 
-                var ex_inner = ex;
-                while (ex_inner.InnerException != null) ex_inner = ex_inner.InnerException;
+                var innermost = ex;
+                while (innermost.InnerException != null) innermost = innermost.InnerException;
 
-                var fullMsg = ex == ex_inner ? ex.Message : ex.Message + Localization.Messages.HN() + ex_inner.Message;
+                var fullMsg = ex == innermost ? ex.Message : ex.Message + Localization.Messages.HN() + innermost.Message;
                 
                 message = Localization.Messages.Hn() + fullMsg;
 
@@ -308,7 +307,7 @@ namespace LORVATOR.Commands
         {
             try
             {
-                ModelExplorer dialog = _cachedDialog;
+                ModelExplorerDialog dialog = _cachedDialog;
                 if (dialog == null)
                 {
                     return;
@@ -344,10 +343,10 @@ namespace LORVATOR.Commands
                 {
                     _licenseManager?.SetHeartbeatPaused(false);
                 }
-                if (_cachedRevitOperationService != null)
+                if (_cachedSyncController != null)
                 {
-                    _cachedRevitOperationService.Dispose();
-                    _cachedRevitOperationService = null;
+                    _cachedSyncController.Dispose();
+                    _cachedSyncController = null;
                 }
                 if (_cachedDialog != null)
                 {
@@ -394,7 +393,7 @@ namespace LORVATOR.Commands
         {
             try
             {
-                Assembly resourceAssembly = typeof(ModelExplorer).Assembly;
+                Assembly resourceAssembly = typeof(ModelExplorerDialog).Assembly;
                 if (System.Windows.Application.ResourceAssembly != resourceAssembly)
                 {
                     System.Windows.Application.ResourceAssembly = resourceAssembly;
