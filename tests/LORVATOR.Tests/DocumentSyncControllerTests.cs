@@ -148,7 +148,7 @@ namespace LORVATOR.Tests
         public void SelectionChanged_IsReportedOnIdling_OncePerChange_WhileThisDocumentIsActive()
         {
             var reported = new List<ICollection<ElementId>>();
-            _sync.AddElementsChanged((ICollection<ElementId> ids) => reported.Add(ids));
+            _sync.AddSelectionChanged(ids => reported.Add(ids));
 
             _m.UiDoc.Selection.SetElementIds(new[] { _m.Wall1.Id, _m.Wall2.Id });
             _m.App.RaiseIdling();

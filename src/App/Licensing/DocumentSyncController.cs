@@ -32,110 +32,106 @@ namespace App.Licensing
             // Lock-free add: the new combined delegate is retried until no other thread has
             // replaced the field in between. This keeps subscribers from being lost. The same
             // pattern is used by every Add and Remove below.
-            Action action = elementsChanged;
-            Action action2;
+            Action current = elementsChanged;
+            Action expected;
             do
             {
-                action2 = action;
-                Action value2 = (Action)Delegate.Combine(action2, handler);
-                action = Interlocked.CompareExchange(ref elementsChanged, value2, action2);
+                expected = current;
+                Action updated = (Action)Delegate.Combine(expected, handler);
+                current = Interlocked.CompareExchange(ref elementsChanged, updated, expected);
             }
-            while ((object)action != action2);
+            while ((object)current != expected);
         }
 
         public void RemoveElementsChanged(Action handler)
         {
-            Action action = elementsChanged;
-            Action action2;
+            Action current = elementsChanged;
+            Action expected;
             do
             {
-                action2 = action;
-                Action value2 = (Action)Delegate.Remove(action2, handler);
-                action = Interlocked.CompareExchange(ref elementsChanged, value2, action2);
+                expected = current;
+                Action updated = (Action)Delegate.Remove(expected, handler);
+                current = Interlocked.CompareExchange(ref elementsChanged, updated, expected);
             }
-            while ((object)action != action2);
+            while ((object)current != expected);
         }
 
-        /// <summary>
-        /// This overload manages the selectionChanged list, which receives the selected ids, not
-        /// the elementsChanged list.
-        /// </summary>
-        public void AddElementsChanged(Action<ICollection<ElementId>> handler)
+        public void AddSelectionChanged(Action<ICollection<ElementId>> handler)
         {
-            Action<ICollection<ElementId>> action = selectionChanged;
-            Action<ICollection<ElementId>> action2;
+            Action<ICollection<ElementId>> current = selectionChanged;
+            Action<ICollection<ElementId>> expected;
             do
             {
-                action2 = action;
-                Action<ICollection<ElementId>> value2 = (Action<ICollection<ElementId>>)Delegate.Combine(action2, handler);
-                action = Interlocked.CompareExchange(ref selectionChanged, value2, action2);
+                expected = current;
+                Action<ICollection<ElementId>> updated = (Action<ICollection<ElementId>>)Delegate.Combine(expected, handler);
+                current = Interlocked.CompareExchange(ref selectionChanged, updated, expected);
             }
-            while ((object)action != action2);
+            while ((object)current != expected);
         }
 
-        public void RemoveElementsChanged(Action<ICollection<ElementId>> handler)
+        public void RemoveSelectionChanged(Action<ICollection<ElementId>> handler)
         {
-            Action<ICollection<ElementId>> action = selectionChanged;
-            Action<ICollection<ElementId>> action2;
+            Action<ICollection<ElementId>> current = selectionChanged;
+            Action<ICollection<ElementId>> expected;
             do
             {
-                action2 = action;
-                Action<ICollection<ElementId>> value2 = (Action<ICollection<ElementId>>)Delegate.Remove(action2, handler);
-                action = Interlocked.CompareExchange(ref selectionChanged, value2, action2);
+                expected = current;
+                Action<ICollection<ElementId>> updated = (Action<ICollection<ElementId>>)Delegate.Remove(expected, handler);
+                current = Interlocked.CompareExchange(ref selectionChanged, updated, expected);
             }
-            while ((object)action != action2);
+            while ((object)current != expected);
         }
 
         public void AddViewActivated(Action handler)
         {
-            Action action = viewActivated;
-            Action action2;
+            Action current = viewActivated;
+            Action expected;
             do
             {
-                action2 = action;
-                Action value2 = (Action)Delegate.Combine(action2, handler);
-                action = Interlocked.CompareExchange(ref viewActivated, value2, action2);
+                expected = current;
+                Action updated = (Action)Delegate.Combine(expected, handler);
+                current = Interlocked.CompareExchange(ref viewActivated, updated, expected);
             }
-            while ((object)action != action2);
+            while ((object)current != expected);
         }
 
         public void RemoveViewActivated(Action handler)
         {
-            Action action = viewActivated;
-            Action action2;
+            Action current = viewActivated;
+            Action expected;
             do
             {
-                action2 = action;
-                Action value2 = (Action)Delegate.Remove(action2, handler);
-                action = Interlocked.CompareExchange(ref viewActivated, value2, action2);
+                expected = current;
+                Action updated = (Action)Delegate.Remove(expected, handler);
+                current = Interlocked.CompareExchange(ref viewActivated, updated, expected);
             }
-            while ((object)action != action2);
+            while ((object)current != expected);
         }
 
         public void AddDocumentClosing(Action handler)
         {
-            Action action = documentClosing;
-            Action action2;
+            Action current = documentClosing;
+            Action expected;
             do
             {
-                action2 = action;
-                Action value2 = (Action)Delegate.Combine(action2, handler);
-                action = Interlocked.CompareExchange(ref documentClosing, value2, action2);
+                expected = current;
+                Action updated = (Action)Delegate.Combine(expected, handler);
+                current = Interlocked.CompareExchange(ref documentClosing, updated, expected);
             }
-            while ((object)action != action2);
+            while ((object)current != expected);
         }
 
         public void RemoveDocumentClosing(Action handler)
         {
-            Action action = documentClosing;
-            Action action2;
+            Action current = documentClosing;
+            Action expected;
             do
             {
-                action2 = action;
-                Action value2 = (Action)Delegate.Remove(action2, handler);
-                action = Interlocked.CompareExchange(ref documentClosing, value2, action2);
+                expected = current;
+                Action updated = (Action)Delegate.Remove(expected, handler);
+                current = Interlocked.CompareExchange(ref documentClosing, updated, expected);
             }
-            while ((object)action != action2);
+            while ((object)current != expected);
         }
 
         private HashSet<long> lastSelection = new HashSet<long>();

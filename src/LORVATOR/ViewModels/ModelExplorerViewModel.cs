@@ -59,7 +59,7 @@ namespace LORVATOR.ViewModels
             SetValueOnAllCommand = new RelayCommand<ParameterItem>(row => _ = SetValueOnAllAsync(row));
 
             _service.AddElementsChanged(Refresh);
-            _service.AddElementsChanged(OnSelectionChanged);
+            _service.AddSelectionChanged(OnSelectionChanged);
             _service.AddViewActivated(OnViewActivated);
 
             LoadElements();
@@ -152,7 +152,7 @@ namespace LORVATOR.ViewModels
         public void Dispose()
         {
             _service.RemoveElementsChanged(Refresh);
-            _service.RemoveElementsChanged(OnSelectionChanged);
+            _service.RemoveSelectionChanged(OnSelectionChanged);
             _service.RemoveViewActivated(OnViewActivated);
         }
 
