@@ -25,11 +25,11 @@ namespace LORVATOR.Tests
 
         private ElementId[] Selected => _m.UiDoc.Selection.GetElementIds().ToArray();
 
-        private static ElementIdHolder Holder(ElementId first, ElementId second)
+        private static ElementIdHolder Holder(ElementId linkInstanceId, ElementId linkedElementId)
         {
             var holder = new ElementIdHolder();
-            holder.SetFirstElementId(first);
-            holder.SetSecondElementId(second);
+            holder.SetLinkInstanceId(linkInstanceId);
+            holder.SetLinkedElementId(linkedElementId);
             return holder;
         }
 

@@ -474,21 +474,21 @@ namespace App.Licensing
                     int linkedOk = 0, linkedFail = 0;
                     foreach (var l in linkedArr)
                     {
-                        // A holder counts as failed when the link instance id (first) or the
-                        // linked element id (second) is null or invalid.
-                        if (l == null || l.GetFirstElementId() == null || l.GetSecondElementId() == null) { linkedFail++; continue; }
-                        if (l.GetFirstElementId() == ElementId.InvalidElementId || l.GetSecondElementId() == ElementId.InvalidElementId) { linkedFail++; continue; }
+                        // A holder counts as failed when the link instance id or the linked
+                        // element id is null or invalid.
+                        if (l == null || l.GetLinkInstanceId() == null || l.GetLinkedElementId() == null) { linkedFail++; continue; }
+                        if (l.GetLinkInstanceId() == ElementId.InvalidElementId || l.GetLinkedElementId() == ElementId.InvalidElementId) { linkedFail++; continue; }
 
                         try
                         {
-                            // The first id is looked up in the host document as a
+                            // The link instance id is looked up in the host document as a
                             // RevitLinkInstance. A null result, or an unloaded link with no link
                             // document, counts as a failure.
-                            var linkInstance = document?.GetElement(l.GetFirstElementId()) as RevitLinkInstance;
+                            var linkInstance = document?.GetElement(l.GetLinkInstanceId()) as RevitLinkInstance;
                             var linkDoc = linkInstance?.GetLinkDocument();
                             if (linkDoc == null) { linkedFail++; continue; }
 
-                            var linkedEl = linkDoc.GetElement(l.GetSecondElementId());
+                            var linkedEl = linkDoc.GetElement(l.GetLinkedElementId());
                             if (linkedEl == null) { linkedFail++; continue; }
 
                             // CreateLinkReference turns a reference in the link document into one
@@ -507,7 +507,7 @@ namespace App.Licensing
                         catch (Exception ex)
                         {
                             linkedFail++;
-                            Logger.LogWarning(Messages.JQ() + l.GetFirstElementId() + Messages.cK() + l.GetSecondElementId() + Messages.CQ() + ex.Message);
+                            Logger.LogWarning(Messages.JQ() + l.GetLinkInstanceId() + Messages.cK() + l.GetLinkedElementId() + Messages.CQ() + ex.Message);
                         }
                     }
 

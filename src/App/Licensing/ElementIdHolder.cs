@@ -3,32 +3,32 @@ using Autodesk.Revit.DB;
 namespace App.Licensing
 {
     /// <summary>
-    /// Holds two element ids with no link between them; each getter returns null until its setter
-    /// has been called.
+    /// Holds a link instance id and the id of an element in that link's document; each getter
+    /// returns null until its setter has been called.
     /// </summary>
     public class ElementIdHolder
     {
-        private ElementId _firstElementId;
-        private ElementId _secondElementId;
+        private ElementId _linkInstanceId;
+        private ElementId _linkedElementId;
 
-        public ElementId GetFirstElementId()
+        public ElementId GetLinkInstanceId()
         {
-            return _firstElementId;
+            return _linkInstanceId;
         }
 
-        public void SetFirstElementId(ElementId elementId)
+        public void SetLinkInstanceId(ElementId elementId)
         {
-            _firstElementId = elementId;
+            _linkInstanceId = elementId;
         }
 
-        public ElementId GetSecondElementId()
+        public ElementId GetLinkedElementId()
         {
-            return _secondElementId;
+            return _linkedElementId;
         }
 
-        public void SetSecondElementId(ElementId elementId)
+        public void SetLinkedElementId(ElementId elementId)
         {
-            _secondElementId = elementId;
+            _linkedElementId = elementId;
         }
     }
 }
