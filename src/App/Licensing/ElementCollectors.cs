@@ -82,7 +82,7 @@ namespace App.Licensing
                     return warningMap.Keys.Select(id => ElementLookup.GetElement(doc, id))
                         .Where(e => e != null).ToList();
 
-                default: // WholeModel
+                default: // the whole model
                     collector = CollectNonTypeElements(doc);
                     break;
             }
@@ -112,8 +112,8 @@ namespace App.Licensing
         {
             // Keys look like "hostId|hostValueString|elementId"; for example element 678 on host
             // 12345 whose value string is "Wall 1" gives "12345|Wall 1|678".
-            var seenFaceTrackingKeys = new HashSet<string>(); // Host|PanelKey|Element
-            var uniqueByFaceTracking = new List<Element>(list.Count);
+            var seenKeys = new HashSet<string>(); // Host|HostValue|Element
+            var uniqueElements = new List<Element>(list.Count);
 
             foreach (var el in list)
             {
@@ -133,24 +133,24 @@ namespace App.Licensing
                     }
                     catch { }
 
-                    string panelKey = null;
+                    string hostValue = null;
                     try
                     {
                         // Reads the same HOST_ID_PARAM as the id above, but as its display string.
-                        panelKey = el.get_Parameter(BuiltInParameter.HOST_ID_PARAM)?.AsValueString();
+                        hostValue = el.get_Parameter(BuiltInParameter.HOST_ID_PARAM)?.AsValueString();
                     }
                     catch { }
 
-                    string uniqueKey = $"{hostId}|{panelKey ?? string.Empty}|{ElementLookup.GetIdValue(el.Id)}";
+                    string uniqueKey = $"{hostId}|{hostValue ?? string.Empty}|{ElementLookup.GetIdValue(el.Id)}";
                     // The first element with a given key is kept and later ones are skipped.
-                    if (!seenFaceTrackingKeys.Add(uniqueKey))
+                    if (!seenKeys.Add(uniqueKey))
                         continue;
                 }
 
-                uniqueByFaceTracking.Add(el);
+                uniqueElements.Add(el);
             }
 
-            return uniqueByFaceTracking;
+            return uniqueElements;
         }
 
         /// <summary>Collects the whole model and applies the category choice to it.</summary>
@@ -250,7 +250,7 @@ namespace App.Licensing
         /// Matching ignores case; names are compared against Category.Name, so the check follows
         /// the name string the category reports.
         /// </summary>
-        private static readonly HashSet<string> ExludedCategoryNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> ExcludedCategoryNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "<Sketch>", "<Room Separator>", "<Space Separator>", "<Area Boundary>",
             "<Center Lines>", "<Center Line>", "<Toposurface Edge>",
@@ -268,7 +268,7 @@ namespace App.Licensing
             if (el?.Category == null) return false;
 
             // Excluded by category name
-            if (ExludedCategoryNames.Contains(el.Category.Name))
+            if (ExcludedCategoryNames.Contains(el.Category.Name))
                 return false;
 
             // Curve elements with a parent category are judged by that parent, so a subcategory is
@@ -296,7 +296,7 @@ namespace App.Licensing
             var bic = GetBuiltInCategory(el);
             // A wall counts as a curtain panel wall when its category is the curtain wall panel
             // category rather than walls.
-            return bic.HasValue && (long)bic.Value == (long)BuiltInCategory.OST_CurtainWallPanels;
+            return bic.HasValue && bic.Value == BuiltInCategory.OST_CurtainWallPanels;
         }
 
         /// <summary>
@@ -307,16 +307,12 @@ namespace App.Licensing
         {
             if (category == null) return false;
 
-            const CategoryType ModelType = CategoryType.Model;
-            const CategoryType AnnotationType = CategoryType.Annotation;
-            const CategoryType AnalyticalType = CategoryType.AnalyticalModel;
-
             CategoryType type = category.CategoryType;
             // These three category types are included by default and excluded only by name or by
             // id.
-            if (type == ModelType || type == AnnotationType || type == AnalyticalType)
+            if (type == CategoryType.Model || type == CategoryType.Annotation || type == CategoryType.AnalyticalModel)
             {
-                if (ExludedCategoryNames.Contains(category.Name))
+                if (ExcludedCategoryNames.Contains(category.Name))
                     return false;
 
                 var bic = GetBuiltInCategory(category.Id);
