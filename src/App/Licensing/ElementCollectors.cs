@@ -106,13 +106,13 @@ namespace App.Licensing
             return list;
         }
 
-        // An element of this category that is listed more than once on the same host is kept once;
-        // distinct elements sharing a host are all kept.
+        // An element of this category that is listed more than once is kept once; distinct elements
+        // sharing a host are all kept.
         private static List<Element> RemoveDuplicateHostedElements(List<Element> list)
         {
-            // Keys look like "hostId|hostValueString|elementId"; for example element 678 on host
-            // 12345 whose value string is "Wall 1" gives "12345|Wall 1|678".
-            var seenKeys = new HashSet<string>(); // Host|HostValue|Element
+            // Keyed by the element's own id: its host id and host value string come from the element
+            // itself, so adding them to the key would tell no two listings apart.
+            var seenKeys = new HashSet<long>();
             var uniqueElements = new List<Element>(list.Count);
 
             foreach (var el in list)
@@ -121,27 +121,7 @@ namespace App.Licensing
                 // elements pass through in their original order.
                 if (el?.Category != null && ElementLookup.GetIdValue(el.Category.Id) == DedupedCategoryId)
                 {
-                    // If the host can't be read, hostId stays 0, so every such element falls under
-                    // host 0 and is told apart by its own id.
-                    long hostId = 0;
-                    try
-                    {
-                        var hostParam = el.get_Parameter(BuiltInParameter.HOST_ID_PARAM);
-                        var hostIdVal = hostParam?.AsElementId();
-                        if (hostIdVal != null && hostIdVal != ElementId.InvalidElementId)
-                            hostId = ElementLookup.GetIdValue(hostIdVal);
-                    }
-                    catch { }
-
-                    string hostValue = null;
-                    try
-                    {
-                        // Reads the same HOST_ID_PARAM as the id above, but as its display string.
-                        hostValue = el.get_Parameter(BuiltInParameter.HOST_ID_PARAM)?.AsValueString();
-                    }
-                    catch { }
-
-                    string uniqueKey = $"{hostId}|{hostValue ?? string.Empty}|{ElementLookup.GetIdValue(el.Id)}";
+                    long uniqueKey = ElementLookup.GetIdValue(el.Id);
                     // The first element with a given key is kept and later ones are skipped.
                     if (!seenKeys.Add(uniqueKey))
                         continue;
